@@ -1,0 +1,234 @@
+using System;
+using System.IO;
+
+using ICSharpCode.SharpZipLib;
+using ICSharpCode.SharpZipLib.Zip;
+using ICSharpCode.SharpZipLib.Checksums;
+using System.Collections;
+
+namespace SubversionNotify
+{
+    public class ZipHelper
+    {
+        public ZipHelper()
+        {
+        }
+
+        public static bool CreateZipPackage(string[] filesToZip, string basePath, string zipFileName, bool keepPathInfo)
+        {
+            return CreateZipPackage(filesToZip, basePath, zipFileName, keepPathInfo, 0);
+        }
+
+        public static bool CreateZipPackage(string[] filesToZip, string basePath, string zipFileName)
+        {
+            return CreateZipPackage(filesToZip, basePath, zipFileName, true);
+        }
+
+        /// <summary>
+        /// Builds the archive under a temporary name, then moves it onto zipFileName. A failure
+        /// waits 100 ms and retries, for at most six attempts (retryCount 0 to 5). After the last
+        /// attempt the exception propagates, so this never returns false.
+        /// </summary>
+        private static bool CreateZipPackage(string[] filesToZip, string basePath, string zipFileName, bool keepPathInfo, int retryCount)
+        {
+            try
+            {
+
+                //dim the arguments
+                if (basePath.Length != 0 && !basePath.EndsWith(@"\")) basePath += @"\";
+
+                //dim add support functions
+                ICSharpCode.SharpZipLib.Checksums.Crc32 crc32 = new Crc32();
+
+                //dim the create variables
+                string zipFileWithRetryCount;
+
+                // Each attempt writes to its own name, so a file left open by a failed attempt
+                // does not block the next one. Example: C:\out\a.zip with retryCount 2 gives
+                // C:\out\~2~a.zip.
+                zipFileWithRetryCount = System.IO.Path.GetDirectoryName(zipFileName) + "\\~" + retryCount.ToString() + "~" + System.IO.Path.GetFileName(zipFileName);
+
+                //create the file stream
+                ZipOutputStream ZipFile = new
+                ZipOutputStream(System.IO.File.Create(zipFileWithRetryCount));
+
+                //set the compression level
+                ZipFile.SetLevel(5);
+
+                //create the file string
+                string fileName = string.Empty;
+
+                //cycle each file
+                foreach (string itemToZip in filesToZip)
+                {
+                    fileName = itemToZip;
+                    // Files missing under basePath are skipped without notice. An empty or
+                    // all-missing list still produces an empty archive.
+                    if (System.IO.File.Exists(basePath + fileName))
+                    {
+
+                        //create a file stream
+                        FileStream fileStream = File.OpenRead(basePath + fileName);
+
+                        //open the file
+                        byte[] buffer = new byte[fileStream.Length];
+                        // The whole file is read into one buffer, so its length must fit in a byte
+                        // array.
+                        fileStream.Read(buffer, 0, buffer.Length);
+
+                        //dim the zip entry
+                        ZipEntry zipEntry;
+
+                        //retain the path info
+                        if (keepPathInfo)
+                            zipEntry = new ZipEntry(fileName);
+                        else //just write to the root
+                            zipEntry = new ZipEntry(System.IO.Path.GetFileName(fileName));
+
+                        //set some properties
+                        zipEntry.DateTime = System.DateTime.Now;
+                        // Size and CRC are set before PutNextEntry so the entry header carries
+                        // them.
+                        zipEntry.Size = fileStream.Length;
+
+                        //close the file stream
+                        fileStream.Close();
+
+                        //add the crc support
+                        crc32.Reset();
+                        crc32.Update(buffer);
+                        zipEntry.Crc = crc32.Value;
+
+                        //put the file into the package
+                        ZipFile.PutNextEntry(zipEntry);
+
+                        //and write it
+                        ZipFile.Write(buffer, 0, buffer.Length);
+                    }
+                }
+                ZipFile.Finish();
+                ZipFile.Close();
+                // File.Move fails if the target exists, so any older archive is removed first.
+                if (System.IO.File.Exists(zipFileName))
+                {
+                    System.IO.File.Delete(zipFileName);
+                }
+                System.IO.File.Move(zipFileWithRetryCount, zipFileName);
+            }
+            catch (System.Exception exp)
+            {
+                if (retryCount < 5)
+                {
+
+                    //wait
+                    System.Threading.Thread.Sleep(100);
+
+                    //retry
+                    return CreateZipPackage(filesToZip, basePath, zipFileName, keepPathInfo, retryCount + 1);
+                }
+                else
+                {
+                    throw exp;
+                }
+            }
+            return true;
+        }
+
+
+        /// <summary>
+        /// Extracts by file name only, dropping directory parts. Entries with the same name
+        /// overwrite each other, and directory entries give an empty name and are skipped. Any
+        /// failure returns false instead of throwing.
+        /// </summary>
+        public static bool UnpackZipPackage(string destinationDir, string zipFileName)
+        {
+            try
+            {
+                //create the input sream
+                ZipInputStream zipInputStream = new
+                ZipInputStream(System.IO.File.OpenRead(zipFileName));
+
+                //get the entry
+                ZipEntry zipEntry;
+
+                while ((zipEntry = zipInputStream.GetNextEntry()) != null)
+                {
+                    string fileName = System.IO.Path.GetFileName(zipEntry.Name);
+                    if (fileName != string.Empty)
+                    {
+
+                        //create the file stream
+                        FileStream fileStream = File.Create(destinationDir + @"\" +
+                        System.IO.Path.GetFileName(zipEntry.Name));
+
+                        //write each row
+                        int size = 2048;
+                        byte[] fileBuffer = new byte[2048];
+                        while (true)
+                        {
+                            // Read returns 0 at the end of the current entry, not the end of the
+                            // archive.
+                            size = zipInputStream.Read(fileBuffer, 0, fileBuffer.Length);
+                            if (size > 0)
+                            {
+                                fileStream.Write(fileBuffer, 0, size);
+                            }
+                            else
+                            {
+                                break;
+                            }
+                        }
+                        fileStream.Close();
+                    }
+                }
+                zipInputStream.Close();
+                return true;
+            }
+            catch (System.Exception exp)
+            {
+                string exp2 = exp.ToString();
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// This method will unzip the input, append the files, and re-zip
+        /// </summary>
+        public static bool AppendZipPackage(string[] filesToZip, string basePath, string zipFileName, bool keepPathInfo)
+        {
+            // A fresh folder for each call, so concurrent appends do not share extracted files.
+            // The finally block removes it even when this returns false or throws.
+            string workingPath = System.IO.Path.GetTempPath() + "\\" + Guid.NewGuid().ToString();
+            try
+            {
+
+                //The total list of items to zip
+                ArrayList itemsToZip = new ArrayList();
+
+                if (System.IO.File.Exists(zipFileName))
+                {
+                    System.IO.Directory.CreateDirectory(workingPath);
+                    //add the zipped files to the list
+                    if (UnpackZipPackage(workingPath, zipFileName))
+                        itemsToZip.AddRange(System.IO.Directory.GetFiles(workingPath));
+                    else
+                        return false;
+                }
+
+                //loop through each file
+                for (int i = 0; i < filesToZip.Length; i++)
+                    itemsToZip.Add(basePath + filesToZip[i]);
+
+                //now zip them
+                string[] stringFileList = new string[itemsToZip.Count];
+                itemsToZip.CopyTo(stringFileList);
+                return ZipHelper.CreateZipPackage(stringFileList, string.Empty, zipFileName, keepPathInfo);
+            }
+            finally
+            {
+                if (System.IO.Directory.Exists(workingPath))
+                    System.IO.Directory.Delete(workingPath, true);
+            }
+        }
+    }
+}
