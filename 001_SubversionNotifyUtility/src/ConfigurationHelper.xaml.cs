@@ -4,7 +4,6 @@ using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Shapes;
-using SubversionNotify.Config;
 using System.Xml.Serialization;
 
 namespace SubversionNotify.Utility

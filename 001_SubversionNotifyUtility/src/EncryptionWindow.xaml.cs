@@ -21,5 +21,10 @@ namespace SubversionNotify.Utility
             txtCryptName.Text = Crypter.Encrypt(txtPlainName.Text);
             txtCryptPass.Text = Crypter.Encrypt(txtPlainPass.Text);
         }
+
+        private void btnSettings_Click(object sender, RoutedEventArgs e)
+        {
+            new ConfigurationHelper().Show();
+        }
     }
 }

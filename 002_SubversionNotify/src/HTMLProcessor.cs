@@ -561,6 +561,7 @@ namespace SubversionNotify
 			SqlSync.BasicCompare.SqlUnifiedDiff diff;
 
 			SvnProcessor svnProc = new SvnProcessor();
+			svnProc.SvnPath = Program.SvnExePath(this.cfg, "svn.exe", svnProc.SvnPath);
 			svnProc.GetSubversionAction(InfoType.Export, fileUrl, OldSbmFilePath, this.revision);
 			svnProc.GetSubversionAction(InfoType.Export, fileUrl, NewSbmFilePath, (Int32.Parse(this.revision)-1).ToString());
 

@@ -58,11 +58,9 @@ namespace SubversionNotify
 						break;
 
 				case InfoType.Export:			// Fetch a particular file from the Subversion Server
-					// Unlike checkout, the closing quote after the destination path is not
-					// appended here, so the argument string ends inside an open quote.
 					arguments=" export -r " + revision +
 						" \""+EscapeQuotes(reproURL) +"\" \"" +
-						EscapeQuotes(destinationPath);
+						EscapeQuotes(destinationPath)+"\"";
 						break;
 			}
 

@@ -3,7 +3,7 @@ using System.IO;
 
 using ICSharpCode.SharpZipLib;
 using ICSharpCode.SharpZipLib.Zip;
-using ICSharpCode.SharpZipLib.Checksums;
+using ICSharpCode.SharpZipLib.Checksum;
 using System.Collections;
 
 namespace SubversionNotify
@@ -38,7 +38,7 @@ namespace SubversionNotify
                 if (basePath.Length != 0 && !basePath.EndsWith(@"\")) basePath += @"\";
 
                 //dim add support functions
-                ICSharpCode.SharpZipLib.Checksums.Crc32 crc32 = new Crc32();
+                ICSharpCode.SharpZipLib.Checksum.Crc32 crc32 = new Crc32();
 
                 //dim the create variables
                 string zipFileWithRetryCount;
