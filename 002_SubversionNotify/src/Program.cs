@@ -52,7 +52,7 @@ namespace SubversionNotify
             subversionNotifyConfig cfg = ReadConfiguration(repository);
             HTMLProcessor processor = CreateHTMLProcessor(repository, revision, cfg);
 
-            List<ItemTrackingSet> trackingSets = GetItemTrackingSets(cfg, processor.SvnLook);
+            List<ItemTrackingSet> trackingSets = GetItemTrackingSets(cfg, processor.SvnLook, GetChangedPaths(processor.SvnLook, InfoType.ChangeFileList));
             CommitInfo info = processor.ProcessMessage(trackingSets);
             foreach (RepoPathConfig repoConfig in SelectApplicableReproConfigs(cfg, info.Files.FileListing))
             {
@@ -112,13 +112,14 @@ namespace SubversionNotify
             subversionNotifyConfig cfg = ReadConfiguration(repository);
             HTMLProcessor processor = CreateHTMLProcessor(repository, revision, cfg);
 
+            List<string> changedPaths = GetChangedPaths(processor.SvnLook, InfoType.ChangeFileList);
             string subject;
             string simpleMessage;
             CommitInfo.EMailMessageData message = new CommitInfo.EMailMessageData();
-            message.HtmlMessageBody = processor.ProcessPropertyChangeMessage(GetItemTrackingSets(cfg, processor.SvnLook), userId, oldMessage, out subject, out simpleMessage);
+            message.HtmlMessageBody = processor.ProcessPropertyChangeMessage(GetItemTrackingSets(cfg, processor.SvnLook, changedPaths), userId, oldMessage, out subject, out simpleMessage);
             message.StandardSubject = subject;
             message.TextBasedMessageBody = simpleMessage;
-            foreach (RepoPathConfig repoConfig in SelectApplicableReproConfigs(cfg, GetChangedPaths(processor.SvnLook, InfoType.ChangeFileList)))
+            foreach (RepoPathConfig repoConfig in SelectApplicableReproConfigs(cfg, changedPaths))
             {
                 if (!ExcludesCommitter(repoConfig, userId))
                 {
@@ -156,11 +157,11 @@ namespace SubversionNotify
         /// One set for each ItemTracker of the configs that apply to the revision: the distinct
         /// matches of its ItemPattern in the log message
         /// </summary>
-        private static List<ItemTrackingSet> GetItemTrackingSets(subversionNotifyConfig cfg, SvnLookProcessor svnLook)
+        private static List<ItemTrackingSet> GetItemTrackingSets(subversionNotifyConfig cfg, SvnLookProcessor svnLook, List<string> changedPaths)
         {
             List<ItemTrackingSet> trackingSets = new List<ItemTrackingSet>();
             string logMessage = svnLook.GetSubversionInfo(InfoType.PostCommitLog);
-            foreach (RepoPathConfig repoConfig in SelectApplicableReproConfigs(cfg, GetChangedPaths(svnLook, InfoType.ChangeFileList)))
+            foreach (RepoPathConfig repoConfig in SelectApplicableReproConfigs(cfg, changedPaths))
             {
                 if (repoConfig.ItemTrackers == null)
                 {
