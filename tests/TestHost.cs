@@ -115,21 +115,12 @@ namespace SubversionNotify.Tests
         /// Runs a program and returns its standard output and error; fails on a non-zero exit
         /// unless expectFailure
         /// </summary>
-        public static string Run(string exe, string arguments, bool expectFailure = false, string workingDirectory = null)
+        public static string Run(string exe, string arguments, bool expectFailure = false)
         {
-            ProcessStartInfo startInfo = new ProcessStartInfo(exe, arguments)
-            {
-                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true,
-                WorkingDirectory = workingDirectory ?? Environment.CurrentDirectory
-            };
-            using (Process process = Process.Start(startInfo))
-            {
-                string error = process.StandardError.ReadToEndAsync().Result;
-                string output = process.StandardOutput.ReadToEnd() + error;
-                process.WaitForExit();
-                Assert.True(expectFailure == (process.ExitCode != 0), exe + " " + arguments + ": " + output);
-                return output;
-            }
+            ProcessHelper process = new ProcessHelper();
+            int exitCode = process.ExecuteProcess(exe, arguments);
+            Assert.True(expectFailure == (exitCode != 0), exe + " " + arguments + ": " + process.Output + process.Error);
+            return process.Output + process.Error;
         }
 
         public void Write(string path, string text)
@@ -144,8 +135,8 @@ namespace SubversionNotify.Tests
         /// </summary>
         public string Commit(string message, string user = "alice", bool expectFailure = false)
         {
-            Run("svn", "add -q --force .", false, WorkingCopy);
-            return Run("svn", "commit -m \"" + message + "\" --username " + user, expectFailure, WorkingCopy);
+            Run("svn", "add -q --force " + WorkingCopy);
+            return Run("svn", "commit " + WorkingCopy + " -m \"" + message + "\" --username " + user, expectFailure);
         }
 
         /// <summary>
