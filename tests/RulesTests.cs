@@ -1,5 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
+using System.Linq;
 using SubversionNotify.Integration;
 using Xunit;
 
@@ -99,6 +101,14 @@ namespace SubversionNotify.Tests
 
             Assert.Equal("first", File.ReadAllText(Path.Combine(folder, "out", "one.txt")));
             Assert.Equal("second", File.ReadAllText(Path.Combine(folder, "out", "two.txt")));
+
+            Directory.CreateDirectory(Path.Combine(folder, "sub"));
+            File.WriteAllText(Path.Combine(folder, "sub", "three.txt"), "third");
+            Assert.True(ZipHelper.AppendZipPackage(new[] { "sub/three.txt" }, folder + "/", zip, true));
+            using (ZipArchive archive = new ZipArchive(File.OpenRead(zip)))
+            {
+                Assert.Equal(new[] { "one.txt", "sub/three.txt", "two.txt" }, archive.Entries.Select(entry => entry.FullName).OrderBy(name => name));
+            }
             Directory.Delete(folder, true);
         }
     }

@@ -50,7 +50,8 @@ namespace SubversionNotify.Utility
             
 
             XmlSerializer configReaderSerializer = new XmlSerializer(typeof(subversionNotifyConfig));
-            cfg = (subversionNotifyConfig)configReaderSerializer.Deserialize(File.OpenText(cfgLocation));
+            using (StreamReader reader = File.OpenText(cfgLocation))
+                cfg = (subversionNotifyConfig)configReaderSerializer.Deserialize(reader);
             
             return cfg;
         }

@@ -192,8 +192,8 @@ namespace SubversionNotify
 
 			log.Debug("InfoHeader :: Raw Header message - \r\n" + rawInfoHeader);
 
-			simpleHeader = "Repository: " + this.repositoryName + "\r\n" + rawInfoHeader;
-			simpleHeader = "Revision: " + this.revision + "\r\n" + rawInfoHeader;
+			simpleHeader = "Repository: " + this.repositoryName + "\r\n";
+			simpleHeader += "Revision: " + this.revision + "\r\n" + rawInfoHeader;
 
 			string[] infoHeader = rawInfoHeader.Split('\n');
 			string infoHtml = GetFromResources("SubversionNotify.FormatTemplates.Header.txt");
@@ -322,7 +322,6 @@ namespace SubversionNotify
 					sb.Replace(trackingItems[i].ItemIDs[j], linkText);
 					summaries.Length = 0;
 				}
-				break;
 			}
 		}
 
@@ -562,19 +561,25 @@ namespace SubversionNotify
 
 			SvnProcessor svnProc = new SvnProcessor();
 			svnProc.SvnPath = Program.SvnExePath(this.cfg, "svn.exe", svnProc.SvnPath);
-			svnProc.GetSubversionAction(InfoType.Export, fileUrl, OldSbmFilePath, this.revision);
-			svnProc.GetSubversionAction(InfoType.Export, fileUrl, NewSbmFilePath, (Int32.Parse(this.revision)-1).ToString());
-
-			diff = new SqlSync.BasicCompare.SqlUnifiedDiff();
-			string htmlDiff = diff.GetHTMLDiff(NewSbmFilePath, OldSbmFilePath, false);
-
-			if (File.Exists(NewSbmFilePath))
+			string htmlDiff;
+			try
 			{
-				File.Delete(NewSbmFilePath);
+				svnProc.GetSubversionAction(InfoType.Export, fileUrl, OldSbmFilePath, this.revision);
+				svnProc.GetSubversionAction(InfoType.Export, fileUrl, NewSbmFilePath, (Int32.Parse(this.revision)-1).ToString());
+
+				diff = new SqlSync.BasicCompare.SqlUnifiedDiff();
+				htmlDiff = diff.GetHTMLDiff(NewSbmFilePath, OldSbmFilePath, false);
 			}
-			if (File.Exists(OldSbmFilePath))
+			finally
 			{
-				File.Delete(OldSbmFilePath);
+				if (File.Exists(NewSbmFilePath))
+				{
+					File.Delete(NewSbmFilePath);
+				}
+				if (File.Exists(OldSbmFilePath))
+				{
+					File.Delete(OldSbmFilePath);
+				}
 			}
 
 			return htmlDiff;

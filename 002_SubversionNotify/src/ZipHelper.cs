@@ -31,6 +31,9 @@ namespace SubversionNotify
         /// </summary>
         private static bool CreateZipPackage(string[] filesToZip, string basePath, string zipFileName, bool keepPathInfo, int retryCount)
         {
+            //dim the create variables
+            string zipFileWithRetryCount = null;
+            FileStream zipStream = null;
             try
             {
 
@@ -40,17 +43,15 @@ namespace SubversionNotify
                 //dim add support functions
                 ICSharpCode.SharpZipLib.Checksum.Crc32 crc32 = new Crc32();
 
-                //dim the create variables
-                string zipFileWithRetryCount;
-
-                // Each attempt writes to its own name, so a file left open by a failed attempt
-                // does not block the next one. Example: C:\out\a.zip with retryCount 2 gives
+                // Each attempt writes to its own name, which the catch below closes and deletes
+                // when the attempt fails. Example: C:\out\a.zip with retryCount 2 gives
                 // C:\out\~2~a.zip.
-                zipFileWithRetryCount = System.IO.Path.GetDirectoryName(zipFileName) + "\\~" + retryCount.ToString() + "~" + System.IO.Path.GetFileName(zipFileName);
+                zipFileWithRetryCount = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(zipFileName), "~" + retryCount.ToString() + "~" + System.IO.Path.GetFileName(zipFileName));
 
                 //create the file stream
+                zipStream = System.IO.File.Create(zipFileWithRetryCount);
                 ZipOutputStream ZipFile = new
-                ZipOutputStream(System.IO.File.Create(zipFileWithRetryCount));
+                ZipOutputStream(zipStream);
 
                 //set the compression level
                 ZipFile.SetLevel(5);
@@ -117,6 +118,12 @@ namespace SubversionNotify
             }
             catch (System.Exception exp)
             {
+                //close and remove this attempt's archive
+                if (zipStream != null)
+                {
+                    zipStream.Close();
+                    System.IO.File.Delete(zipFileWithRetryCount);
+                }
                 if (retryCount < 5)
                 {
 
@@ -142,10 +149,12 @@ namespace SubversionNotify
         /// </summary>
         public static bool UnpackZipPackage(string destinationDir, string zipFileName)
         {
+            ZipInputStream zipInputStream = null;
+            FileStream fileStream = null;
             try
             {
                 //create the input sream
-                ZipInputStream zipInputStream = new
+                zipInputStream = new
                 ZipInputStream(System.IO.File.OpenRead(zipFileName));
 
                 //get the entry
@@ -158,7 +167,7 @@ namespace SubversionNotify
                     {
 
                         //create the file stream
-                        FileStream fileStream = File.Create(destinationDir + @"\" +
+                        fileStream = File.Create(destinationDir + @"\" +
                         System.IO.Path.GetFileName(zipEntry.Name));
 
                         //write each row
@@ -187,6 +196,8 @@ namespace SubversionNotify
             catch (System.Exception exp)
             {
                 string exp2 = exp.ToString();
+                if (fileStream != null) fileStream.Close();
+                if (zipInputStream != null) zipInputStream.Close();
                 return false;
             }
         }
@@ -205,24 +216,34 @@ namespace SubversionNotify
                 //The total list of items to zip
                 ArrayList itemsToZip = new ArrayList();
 
+                System.IO.Directory.CreateDirectory(workingPath);
                 if (System.IO.File.Exists(zipFileName))
                 {
-                    System.IO.Directory.CreateDirectory(workingPath);
-                    //add the zipped files to the list
+                    //add the zipped files to the list, by their names in the working folder
                     if (UnpackZipPackage(workingPath, zipFileName))
-                        itemsToZip.AddRange(System.IO.Directory.GetFiles(workingPath));
+                        foreach (string unpackedFile in System.IO.Directory.GetFiles(workingPath))
+                            itemsToZip.Add(System.IO.Path.GetFileName(unpackedFile));
                     else
                         return false;
                 }
 
-                //loop through each file
+                //loop through each file, copying it to the working folder under its relative path
                 for (int i = 0; i < filesToZip.Length; i++)
-                    itemsToZip.Add(basePath + filesToZip[i]);
+                {
+                    if (System.IO.File.Exists(basePath + filesToZip[i]))
+                    {
+                        string copiedFile = workingPath + "\\" + filesToZip[i];
+                        System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(copiedFile));
+                        System.IO.File.Copy(basePath + filesToZip[i], copiedFile, true);
+                    }
+                    if (!itemsToZip.Contains(filesToZip[i]))
+                        itemsToZip.Add(filesToZip[i]);
+                }
 
                 //now zip them
                 string[] stringFileList = new string[itemsToZip.Count];
                 itemsToZip.CopyTo(stringFileList);
-                return ZipHelper.CreateZipPackage(stringFileList, string.Empty, zipFileName, keepPathInfo);
+                return ZipHelper.CreateZipPackage(stringFileList, workingPath, zipFileName, keepPathInfo);
             }
             finally
             {
