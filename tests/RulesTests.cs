@@ -23,7 +23,7 @@ namespace SubversionNotify.Tests
         }
 
         [Fact]
-        public void SelectApplicableReproConfigs_LongestPathWinsButExcludedConfigsGetAllTheirFiles()
+        public void SelectApplicableRepoConfigs_LongestPathWinsButExcludedConfigsGetAllTheirFiles()
         {
             RepoPathConfig trunk = Config("trunk/");
             RepoPathConfig sources = Config("/trunk/src/;branches/");
@@ -31,16 +31,16 @@ namespace SubversionNotify.Tests
             RepoPathConfig tags = Config("tags/");
             subversionNotifyConfig cfg = new subversionNotifyConfig { RepoPathConfig = new[] { trunk, sources, everything, tags } };
 
-            List<RepoPathConfig> applicable = Program.SelectApplicableReproConfigs(cfg, new List<string> { "trunk/src/a.cs", "trunk/readme.txt", "docs/x.txt" });
+            List<RepoPathConfig> applicable = Program.SelectApplicableRepoConfigs(cfg, new List<string> { "trunk/src/a.cs", "trunk/readme.txt", "docs/x.txt" });
 
             Assert.Equal(new[] { trunk, sources, everything }, applicable);
-            Assert.Equal(new[] { "trunk/readme.txt" }, trunk.ReleventCommittedFiles);
-            Assert.Equal(new[] { "trunk/src/a.cs" }, sources.ReleventCommittedFiles);
-            Assert.Equal(new[] { "trunk/src/a.cs", "trunk/readme.txt", "docs/x.txt" }, everything.ReleventCommittedFiles);
+            Assert.Equal(new[] { "trunk/readme.txt" }, trunk.RelevantCommittedFiles);
+            Assert.Equal(new[] { "trunk/src/a.cs" }, sources.RelevantCommittedFiles);
+            Assert.Equal(new[] { "trunk/src/a.cs", "trunk/readme.txt", "docs/x.txt" }, everything.RelevantCommittedFiles);
 
-            Program.SelectApplicableReproConfigs(cfg, new List<string> { "tags/1.0/a.cs" });
-            Assert.Empty(trunk.ReleventCommittedFiles);
-            Assert.Equal(new[] { "tags/1.0/a.cs" }, tags.ReleventCommittedFiles);
+            Program.SelectApplicableRepoConfigs(cfg, new List<string> { "tags/1.0/a.cs" });
+            Assert.Empty(trunk.RelevantCommittedFiles);
+            Assert.Equal(new[] { "tags/1.0/a.cs" }, tags.RelevantCommittedFiles);
         }
 
         [Fact]

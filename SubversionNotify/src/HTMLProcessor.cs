@@ -148,7 +148,7 @@ namespace SubversionNotify
 			string headerInfo = GetInfoHeader(trackingSet, fileList, out commitMessage, out htmlCommitMessage, out textCommitMessage, out commitDate);
 
 			StringBuilder linkedOldMessage = new StringBuilder(HttpUtility.HtmlEncode(oldMessage));
-			List<RepoPathConfig> repoConfigs = Program.SelectApplicableReproConfigs(this.cfg, fileList);
+			List<RepoPathConfig> repoConfigs = Program.SelectApplicableRepoConfigs(this.cfg, fileList);
 			ConvertTrackedItemNumbersToLinks(ref linkedOldMessage, trackingSet);
 
 			StringBuilder sb = new StringBuilder();
@@ -244,7 +244,7 @@ namespace SubversionNotify
 
 				textCommitMessage = commitMessage;
 
-				applicableConfigs = Program.SelectApplicableReproConfigs(this.cfg, fileList);
+				applicableConfigs = Program.SelectApplicableRepoConfigs(this.cfg, fileList);
 
 				this.ConvertTrackedItemNumbersToLinks(ref htmlInfoMessage, trackedItems);
 				htmlCommitMessage = htmlInfoMessage.ToString();
@@ -260,7 +260,7 @@ namespace SubversionNotify
 
 			if (applicableConfigs == null)
 			{
-				applicableConfigs = Program.SelectApplicableReproConfigs(this.cfg, fileList);
+				applicableConfigs = Program.SelectApplicableRepoConfigs(this.cfg, fileList);
 			}
 			for (int i = 0; i < applicableConfigs.Count; i++)
 			{

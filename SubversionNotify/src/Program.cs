@@ -54,7 +54,7 @@ namespace SubversionNotify
 
             List<ItemTrackingSet> trackingSets = GetItemTrackingSets(cfg, processor.SvnLook, GetChangedPaths(processor.SvnLook, InfoType.ChangeFileList));
             CommitInfo info = processor.ProcessMessage(trackingSets);
-            foreach (RepoPathConfig repoConfig in SelectApplicableReproConfigs(cfg, info.Files.FileListing))
+            foreach (RepoPathConfig repoConfig in SelectApplicableRepoConfigs(cfg, info.Files.FileListing))
             {
                 if (!ExcludesCommitter(repoConfig, info.CommitDetails.UserId))
                 {
@@ -86,7 +86,7 @@ namespace SubversionNotify
             }
 
             CommitDetails details = svnLook.GetPreCommitDetails();
-            foreach (RepoPathConfig repoConfig in SelectApplicableReproConfigs(cfg, GetChangedPaths(svnLook, InfoType.PreCommitChangeFileList)))
+            foreach (RepoPathConfig repoConfig in SelectApplicableRepoConfigs(cfg, GetChangedPaths(svnLook, InfoType.PreCommitChangeFileList)))
             {
                 if (!ExcludesCommitter(repoConfig, details.UserId) && repoConfig.CommitRequirements != null
                     && repoConfig.CommitRequirements.RequireLogMessage && string.IsNullOrWhiteSpace(details.CommitMessage))
@@ -119,7 +119,7 @@ namespace SubversionNotify
             message.HtmlMessageBody = processor.ProcessPropertyChangeMessage(GetItemTrackingSets(cfg, processor.SvnLook, changedPaths), userId, oldMessage, out subject, out simpleMessage);
             message.StandardSubject = subject;
             message.TextBasedMessageBody = simpleMessage;
-            foreach (RepoPathConfig repoConfig in SelectApplicableReproConfigs(cfg, changedPaths))
+            foreach (RepoPathConfig repoConfig in SelectApplicableRepoConfigs(cfg, changedPaths))
             {
                 if (!ExcludesCommitter(repoConfig, userId))
                 {
@@ -161,7 +161,7 @@ namespace SubversionNotify
         {
             List<ItemTrackingSet> trackingSets = new List<ItemTrackingSet>();
             string logMessage = svnLook.GetSubversionInfo(InfoType.PostCommitLog);
-            foreach (RepoPathConfig repoConfig in SelectApplicableReproConfigs(cfg, changedPaths))
+            foreach (RepoPathConfig repoConfig in SelectApplicableRepoConfigs(cfg, changedPaths))
             {
                 if (repoConfig.ItemTrackers == null)
                 {
@@ -217,8 +217,8 @@ namespace SubversionNotify
                     .Replace(ReplacementTokens.Shared.Date, details.CommitDate)
                     .Replace(ReplacementTokens.Shared.CommitMessage, details.CommitMessage)
                     .Replace(ReplacementTokens.Public.ControlledPaths, details.ControlledPaths)
-                    .Replace(ReplacementTokens.Public.FilesWithPaths, string.Join(",", repoConfig.ReleventCommittedFiles))
-                    .Replace(ReplacementTokens.Public.FilesNames, string.Join(",", repoConfig.ReleventCommittedFiles.ConvertAll(Path.GetFileName)))
+                    .Replace(ReplacementTokens.Public.FilesWithPaths, string.Join(",", repoConfig.RelevantCommittedFiles))
+                    .Replace(ReplacementTokens.Public.FilesNames, string.Join(",", repoConfig.RelevantCommittedFiles.ConvertAll(Path.GetFileName)))
                     .Replace(ReplacementTokens.Public.FilesWithPathsAndChangeType, info.Files.FileListingWithChangeType.Trim().Replace("\r\n", ","))
                     .Replace(ReplacementTokens.Public.ItemNumber, string.Join(",", itemIds));
                 try
@@ -273,13 +273,13 @@ namespace SubversionNotify
         /// <summary>
         /// The configs that get the committed files: a file goes to the configs whose controlled
         /// path it starts with; among those in the precedence filter, only to the ones with the
-        /// longest such path. Each config's ReleventCommittedFiles is set to its files.
+        /// longest such path. Each config's RelevantCommittedFiles is set to its files.
         /// </summary>
-        internal static List<RepoPathConfig> SelectApplicableReproConfigs(subversionNotifyConfig cfg, List<string> files)
+        internal static List<RepoPathConfig> SelectApplicableRepoConfigs(subversionNotifyConfig cfg, List<string> files)
         {
             foreach (RepoPathConfig repoConfig in cfg.RepoPathConfig)
             {
-                repoConfig.ReleventCommittedFiles = new List<string>();
+                repoConfig.RelevantCommittedFiles = new List<string>();
             }
             foreach (string file in files)
             {
@@ -296,11 +296,11 @@ namespace SubversionNotify
                     int match = LongestMatch(repoConfig, file);
                     if (match > -1 && (repoConfig.ExcludeFromPrecedenceFilter || match == longestMatch))
                     {
-                        repoConfig.ReleventCommittedFiles.Add(file);
+                        repoConfig.RelevantCommittedFiles.Add(file);
                     }
                 }
             }
-            return new List<RepoPathConfig>(Array.FindAll(cfg.RepoPathConfig, repoConfig => repoConfig.ReleventCommittedFiles.Count > 0));
+            return new List<RepoPathConfig>(Array.FindAll(cfg.RepoPathConfig, repoConfig => repoConfig.RelevantCommittedFiles.Count > 0));
         }
 
         /// <summary>

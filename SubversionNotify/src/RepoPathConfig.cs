@@ -179,17 +179,17 @@ namespace SubversionNotify {
             }
         }
         [System.Xml.Serialization.XmlIgnore]
-        private List<string> releventCommittedFiles = new List<string>();
+        private List<string> relevantCommittedFiles = new List<string>();
         [XmlIgnore]
-        public List<string> ReleventCommittedFiles
+        public List<string> RelevantCommittedFiles
         {
             get
             {
-                return releventCommittedFiles;
+                return relevantCommittedFiles;
             }
             set
             {
-                releventCommittedFiles = value;
+                relevantCommittedFiles = value;
             }
         }
     }

@@ -45,14 +45,14 @@ namespace SubversionNotify
 		/// <summary>
 		/// The svn revision number that needs to be used for getting the log/changed files/difs etc
 		/// </summary>
-		public string Revison
+		public string Revision
 		{
 			get{
-				return revison;
+				return revision;
 			}
 			set
 			{
-				revison = value;
+				revision = value;
 			}
 		}
 
@@ -64,7 +64,7 @@ namespace SubversionNotify
 		public SvnLookProcessor(string repositoryPath,string revision)
 		{
 			this.repositoryPath=repositoryPath;
-			this.revison=revision;
+			this.revision=revision;
 		}
 
 		#region Subversion::Info - refer to InfoType enums
@@ -72,7 +72,7 @@ namespace SubversionNotify
 		// Variable declaration
 		private string svnLookPath = @"C:\Program Files\Subversion\bin\svnlook.exe";
 		private string repositoryPath=string.Empty;
-		private string revison=string.Empty;
+		private string revision=string.Empty;
 
 		/// <summary>
 		/// Overloaded version of the GetSubversionInfo() method.
@@ -107,7 +107,7 @@ namespace SubversionNotify
 			// Sets the arguments that needs to be passed 
 			switch(infType)
 			{
-				// Post-commit cases pass the value of Revison with --revision, while the PreCommit
+				// Post-commit cases pass the value of Revision with --revision, while the PreCommit
 				// cases pass that same field with --transaction, so the field must hold a
 				// transaction name when those are used.
 				case InfoType.ChangeFileList:
@@ -117,7 +117,7 @@ namespace SubversionNotify
 								  repositoryPath +
 								"\" " +
 								"--revision " +
-								revison;
+								revision;
 					break;
 				case InfoType.PreCommitChangeFileList:	
 					// Store Info about all files currently in transaction
@@ -126,7 +126,7 @@ namespace SubversionNotify
 								repositoryPath +
 								"\" " +
 								"--transaction " 
-								+ revison;
+								+ revision;
 					break;
 				case InfoType.Header:
 					// Store the header info of the revision
@@ -135,7 +135,7 @@ namespace SubversionNotify
 								  repositoryPath +
 								"\" " +
 								"--revision " +
-								revison;
+								revision;
 					break;
 				case InfoType.UnifiedDiff:
 					// Get info about all the dif in GNU format
@@ -144,7 +144,7 @@ namespace SubversionNotify
 								repositoryPath +
 								"\" " + 
 								"--revision " 
-								+ revison;
+								+ revision;
 					break;
 				case InfoType.PreCommitLog:
 					// Gets the log messsage and associated information about a particular commit
@@ -153,7 +153,7 @@ namespace SubversionNotify
 								+ repositoryPath 
 								+ "\" " 
 								+ "--transaction " 
-								+ revison;
+								+ revision;
 					break;
 				case InfoType.PostCommitLog:
 					arguments = " log " 
@@ -161,7 +161,7 @@ namespace SubversionNotify
 								+ repositoryPath 
 								+ "\""
 								+ " --revision " 
-								+ revison;
+								+ revision;
 							break;
 				// Here the repository path comes after the transaction option, the reverse of the
 				// other cases; svnlook accepts either order.
@@ -169,7 +169,7 @@ namespace SubversionNotify
 					// Gets all the directories that are going to change in the commit
 					arguments = " dirs-changed " 
 								+ "--transaction " 
-								+ revison 
+								+ revision 
 								+ " \""
 								+ repositoryPath 
 								+ "\"";
@@ -178,7 +178,7 @@ namespace SubversionNotify
 					// Gets info about the transaction
 					arguments = " info " 
 								+ "--transaction " 
-								+ revison 
+								+ revision 
 								+ " \""
 								+ repositoryPath 
 								+ "\"";
@@ -220,7 +220,7 @@ namespace SubversionNotify
 		internal CommitDetails GetPreCommitDetails()
 		{
 			CommitDetails cdObj = new CommitDetails();
-			cdObj.Revision = Revison;
+			cdObj.Revision = Revision;
 			cdObj.Repository = RepositoryPath;
 			string information = GetSubversionInfo(InfoType.PreCommitInfo);
 			// svnlook info prints author, date and log-message size on lines 0 to 2, and the log

@@ -38,11 +38,11 @@ namespace SubversionNotify
 		/// This function is used to execute subversion commands like checkout and export
 		/// </summary>
 		/// <param name="infType">The information about the comamnds</param>
-		/// <param name="reproURL">The URL in the repository</param>
+		/// <param name="repoURL">The URL in the repository</param>
 		/// <param name="destinationPath">The local destination path</param>
 		/// <param name="revision">The revision number in repository</param>
 		/// <returns>function returns the execution info</returns>
-		internal string GetSubversionAction(InfoType infType,string reproURL,string destinationPath,string revision)
+		internal string GetSubversionAction(InfoType infType,string repoURL,string destinationPath,string revision)
 		{
 			// An InfoType other than Checkout or Export leaves the arguments empty, and svn.exe is
 			// then started with no command.
@@ -52,14 +52,14 @@ namespace SubversionNotify
 				
 				case InfoType.Checkout:			// checkout the folder from the Subversion server
 					arguments=" checkout \"" +
-						EscapeQuotes(reproURL) +"\" \"" +
+						EscapeQuotes(repoURL) +"\" \"" +
 						EscapeQuotes(destinationPath)+"\" --revision "+
 						revision;
 						break;
 
 				case InfoType.Export:			// Fetch a particular file from the Subversion Server
 					arguments=" export -r " + revision +
-						" \""+EscapeQuotes(reproURL) +"\" \"" +
+						" \""+EscapeQuotes(repoURL) +"\" \"" +
 						EscapeQuotes(destinationPath)+"\"";
 						break;
 			}
