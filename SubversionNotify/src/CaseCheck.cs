@@ -52,16 +52,13 @@ namespace SubversionNotify
 				fileName=svnFormatFileName.Substring(1);
 				pathInRepo= @"/";
 			}
-			// Assigned but never read afterwards.
-			string originalNameInIndex = fileName;
 			fileName=fileName.ToLower().Trim();        
 			log.Debug("HasCaseInsensitiveMatch :: fileName=" + fileName);
 			log.Debug("HasCaseInsensitiveMatch :: pathInRepo="+pathInRepo);
 			
             // The listing is fetched only on a cache miss, and only for this one directory.
             if (listing==null || !listing.ContainsKey(pathInRepo)) {
-                string[] strListing = {pathInRepo};
-                GenerateListing(strListing, svnLook);
+                GenerateListing(new string[] {pathInRepo}, svnLook);
             }
 			string [] files =  listing[pathInRepo];
 			for(int i=0;i<files.Length;i++)
@@ -97,18 +94,18 @@ namespace SubversionNotify
                 {
                     log.Error("SVN Error -- Unable to access repository at " + svnLook.RepositoryPath + " ; " + directoryList[oIndex] +"\r\n" + info);
                 }
-                string[] temporary=info.ToLower().Split(new Char[] {'\n'},StringSplitOptions.RemoveEmptyEntries);
-                for(int iIndex=0; iIndex<temporary.Length; iIndex++)
+                string[] entries=info.ToLower().Split(new Char[] {'\n'},StringSplitOptions.RemoveEmptyEntries);
+                for(int iIndex=0; iIndex<entries.Length; iIndex++)
                 {
                     // This removes the lower-cased directory prefix wherever it occurs in the
                     // line, not only at the start, so a name containing the directory text is
                     // shortened too.
-                    temporary[iIndex] = temporary[iIndex].Replace(directoryList[oIndex].ToLower(),"").Trim();
+                    entries[iIndex] = entries[iIndex].Replace(directoryList[oIndex].ToLower(),"").Trim();
                 }
 
                 // The key keeps the caller's original casing while the values are lower-cased;
                 // lookups must use the same casing as pathInRepo.
-                listing.Add(directoryList[oIndex], temporary);
+                listing.Add(directoryList[oIndex], entries);
             }
         }
 		

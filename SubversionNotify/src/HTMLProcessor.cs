@@ -141,8 +141,7 @@ namespace SubversionNotify
                 ADHelper.GetEmailAddressFromUserID(userId, ref this.cfg, out email, out firstLast);
                 if (email.Length > 0 || firstLast.Length > 0)
                 {
-                    string disp = userId;
-                    userId = disp + " (" + firstLast + " " + email + ")";
+                    userId = userId + " (" + firstLast + " " + email + ")";
                 }
             }
 			string headerInfo = GetInfoHeader(trackingSet, fileList, out commitMessage, out htmlCommitMessage, out textCommitMessage, out commitDate);
@@ -645,8 +644,8 @@ namespace SubversionNotify
         private bool Win32Delete(string directory)
         {
             string escapedDirectory = directory.Replace("\\", "\\\\").Replace("'", "\\'");
-            string deleteShop = "win32_Directory.Name='" + escapedDirectory + "'";
-            using (System.Management.ManagementObject dir = new System.Management.ManagementObject(deleteShop))
+            string objectPath = "win32_Directory.Name='" + escapedDirectory + "'";
+            using (System.Management.ManagementObject dir = new System.Management.ManagementObject(objectPath))
             {
                 dir.Get();
                 System.Management.ManagementBaseObject mboDelete = dir.InvokeMethod("Delete", null, null);
@@ -676,9 +675,9 @@ namespace SubversionNotify
         }
         internal string GetFromResources(string resourceName)
         {
-            Assembly entryAssembly = this.GetType().Assembly;
+            Assembly assembly = this.GetType().Assembly;
 
-            using (Stream inStream = entryAssembly.GetManifestResourceStream(resourceName))
+            using (Stream inStream = assembly.GetManifestResourceStream(resourceName))
             {
                 try
                 {

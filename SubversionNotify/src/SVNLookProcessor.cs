@@ -194,17 +194,17 @@ namespace SubversionNotify
 			}
 
 			// Create a ProcessHelper object to execute SVN Command.
-			ProcessHelper objExecInt = new ProcessHelper();
+			ProcessHelper process = new ProcessHelper();
             
 			// The third argument is passed only here, not in SvnProcessor. Both outputs go through
 			// the same conversion, so error text is returned like normal output.
-			if(objExecInt.ExecuteProcess(svnLookPath,arguments,true)==0)
+			if(process.ExecuteProcess(svnLookPath,arguments,true)==0)
 			{
-				return SvnLookUnicodeConverter.Convert(objExecInt.Output);
+				return SvnLookUnicodeConverter.Convert(process.Output);
 			}
 			else
 			{
-				return SvnLookUnicodeConverter.Convert(objExecInt.Error);
+				return SvnLookUnicodeConverter.Convert(process.Error);
 			}
 		}
 
@@ -219,27 +219,27 @@ namespace SubversionNotify
 		//Gets the important pre-commit information including userid, commit message, and other information
 		internal CommitDetails GetPreCommitDetails()
 		{
-			CommitDetails cdObj = new CommitDetails();
-			cdObj.Revision = Revision;
-			cdObj.Repository = RepositoryPath;
+			CommitDetails details = new CommitDetails();
+			details.Revision = Revision;
+			details.Repository = RepositoryPath;
 			string information = GetSubversionInfo(InfoType.PreCommitInfo);
 			// svnlook info prints author, date and log-message size on lines 0 to 2, and the log
 			// message from line 3 on. Splitting on '\n' alone leaves any '\r', which Trim removes
 			// from the user id only.
-			string[] ar = information.Split('\n');
-			if(ar.Length > 0)
+			string[] lines = information.Split('\n');
+			if(lines.Length > 0)
 			{
-				cdObj.UserId = ar[0].Trim();
+				details.UserId = lines[0].Trim();
 			}
 			// Assumption :: Every line in 3rd position 
 			// and thereafter is commit message
-			if(ar.Length > 3)
+			if(lines.Length > 3)
 			{
 				// For output like "jdoe", date, "12", "fix", "more", the message becomes
 				// "fix\nmore". With three lines or fewer the message is left unset.
-				cdObj.CommitMessage = string.Join("\n",ar,3,ar.Length-3);
+				details.CommitMessage = string.Join("\n",lines,3,lines.Length-3);
 			}
-			return cdObj;
+			return details;
 		}
 	}
 

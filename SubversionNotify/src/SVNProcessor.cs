@@ -65,13 +65,13 @@ namespace SubversionNotify
 			}
 
 			// Create a ProcessHelper object to execute SVN Command.
-            ProcessHelper objExecInt = new ProcessHelper();
+            ProcessHelper process = new ProcessHelper();
             // A zero exit code returns standard output; any other code returns the error output
             // instead, so callers get text either way and cannot tell success from failure by the
             // type of the result.
-            return objExecInt.ExecuteProcess(svnPath,arguments) == 0 ? 
-                objExecInt.Output : 
-            	objExecInt.Error;
+            return process.ExecuteProcess(svnPath,arguments) == 0 ? 
+                process.Output : 
+            	process.Error;
 		}
 
 		/// <summary>

@@ -14,21 +14,21 @@ namespace SubversionNotify
 
         private static string RegexReplaceEvaluator(Match m)
         {
-            var chars1 = new[] { '?', '\\' };
+            var separators = new[] { '?', '\\' };
 
             // Splitting "?\228?\189" yields empty strings between adjacent separators, which are
             // skipped. The rest become bytes 228 and 189.
-            var strings = m.Value.Split(chars1);
+            var strings = m.Value.Split(separators);
 
             //create a List
             var bytes = new List<byte>(500); 
 
-            foreach (string s1 in strings)
+            foreach (string part in strings)
             {
-                if (s1 != "")
+                if (part != "")
                 {
                     //Convert To Byte...
-                    byte b = System.Convert.ToByte(s1);
+                    byte b = System.Convert.ToByte(part);
 
                     //Add the byte to the List ..
                     bytes.Add(b);
@@ -48,9 +48,7 @@ namespace SubversionNotify
 
         public static string Convert(string unicode)
         {
-            MatchEvaluator eval = (RegexReplaceEvaluator);
-
-            return _regex.Replace(unicode, eval);
+            return _regex.Replace(unicode, RegexReplaceEvaluator);
         }
     }
 }

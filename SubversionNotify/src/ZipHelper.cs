@@ -50,11 +50,11 @@ namespace SubversionNotify
 
                 //create the file stream
                 zipStream = System.IO.File.Create(zipFileWithRetryCount);
-                ZipOutputStream ZipFile = new
+                ZipOutputStream zipOutputStream = new
                 ZipOutputStream(zipStream);
 
                 //set the compression level
-                ZipFile.SetLevel(5);
+                zipOutputStream.SetLevel(5);
 
                 //create the file string
                 string fileName = string.Empty;
@@ -101,14 +101,14 @@ namespace SubversionNotify
                         zipEntry.Crc = crc32.Value;
 
                         //put the file into the package
-                        ZipFile.PutNextEntry(zipEntry);
+                        zipOutputStream.PutNextEntry(zipEntry);
 
                         //and write it
-                        ZipFile.Write(buffer, 0, buffer.Length);
+                        zipOutputStream.Write(buffer, 0, buffer.Length);
                     }
                 }
-                ZipFile.Finish();
-                ZipFile.Close();
+                zipOutputStream.Finish();
+                zipOutputStream.Close();
                 // File.Move fails if the target exists, so any older archive is removed first.
                 if (System.IO.File.Exists(zipFileName))
                 {
@@ -172,7 +172,7 @@ namespace SubversionNotify
 
                         //write each row
                         int size = 2048;
-                        byte[] fileBuffer = new byte[2048];
+                        byte[] fileBuffer = new byte[size];
                         while (true)
                         {
                             // Read returns 0 at the end of the current entry, not the end of the
@@ -193,9 +193,8 @@ namespace SubversionNotify
                 zipInputStream.Close();
                 return true;
             }
-            catch (System.Exception exp)
+            catch (System.Exception)
             {
-                string exp2 = exp.ToString();
                 if (fileStream != null) fileStream.Close();
                 if (zipInputStream != null) zipInputStream.Close();
                 return false;
