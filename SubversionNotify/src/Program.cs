@@ -218,7 +218,7 @@ namespace SubversionNotify
                     .Replace(ReplacementTokens.Shared.CommitMessage, details.CommitMessage)
                     .Replace(ReplacementTokens.Public.ControlledPaths, details.ControlledPaths)
                     .Replace(ReplacementTokens.Public.FilesWithPaths, string.Join(",", repoConfig.RelevantCommittedFiles))
-                    .Replace(ReplacementTokens.Public.FilesNames, string.Join(",", repoConfig.RelevantCommittedFiles.ConvertAll(Path.GetFileName)))
+                    .Replace(ReplacementTokens.Public.FileNames, string.Join(",", repoConfig.RelevantCommittedFiles.ConvertAll(Path.GetFileName)))
                     .Replace(ReplacementTokens.Public.FilesWithPathsAndChangeType, info.Files.FileListingWithChangeType.Trim().Replace("\r\n", ","))
                     .Replace(ReplacementTokens.Public.ItemNumber, string.Join(",", itemIds));
                 try

@@ -15,10 +15,7 @@ namespace SubversionNotify
             public const string ItemNumber = "#itemNumber#";
             public const string FilesWithPaths = "#filesWithPaths#";
             public const string FilesWithPathsAndChangeType = "#filesWithPathsAndChangeType#";
-            /// <summary>
-            /// The constant is named FilesNames but its value is "#fileNames#".
-            /// </summary>
-            public const string FilesNames = "#fileNames#";
+            public const string FileNames = "#fileNames#";
         }
 
         /// <summary>
