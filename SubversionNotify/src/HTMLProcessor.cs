@@ -563,8 +563,8 @@ namespace SubversionNotify
 			string htmlDiff;
 			try
 			{
-				svnProc.GetSubversionAction(InfoType.Export, fileUrl, OldSbmFilePath, this.revision);
-				svnProc.GetSubversionAction(InfoType.Export, fileUrl, NewSbmFilePath, (Int32.Parse(this.revision)-1).ToString());
+				svnProc.GetSubversionAction(InfoType.Export, fileUrl, NewSbmFilePath, this.revision);
+				svnProc.GetSubversionAction(InfoType.Export, fileUrl, OldSbmFilePath, (Int32.Parse(this.revision)-1).ToString());
 
 				diff = new SqlSync.BasicCompare.SqlUnifiedDiff();
 				htmlDiff = diff.GetHTMLDiff(NewSbmFilePath, OldSbmFilePath, false);

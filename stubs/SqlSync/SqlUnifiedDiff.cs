@@ -13,9 +13,9 @@ namespace SqlSync.BasicCompare
         /// Diffs the text of two files line by line, each line HTML-encoded: kept lines in a
         /// "cx" span, removed lines in del and added lines in ins. A missing file counts as empty.
         /// </summary>
-        /// <param name="earlierFile">the file as it was</param>
         /// <param name="laterFile">the file as it is now</param>
-        public string GetHTMLDiff(string earlierFile, string laterFile, bool unused)
+        /// <param name="earlierFile">the file as it was</param>
+        public string GetHTMLDiff(string laterFile, string earlierFile, bool unused)
         {
             string[] a = ReadLines(earlierFile);
             string[] b = ReadLines(laterFile);
